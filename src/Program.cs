@@ -15,7 +15,6 @@ using Autofac.Extensions.DependencyInjection;
 using Ixdalin.Ace.Hosting;
 using Ixdalin.Ace.Hosting.Configuration;
 using Ixdalin.Ace.Hosting.Constants;
-using Ixdalin.Ace.Hosting.Queries;
 using Ixdalin.MessageBroker.Integration;
 using Ixdalin.OSSSO.Configuration;
 using Ixdalin.OSSSO.Infrastructure.AutofacModules;
@@ -243,6 +242,12 @@ namespace Ixdalin.OSSSO
                 (ctx, options) =>
                 {
                     var config = ctx.GetRequiredService<OssSoOptions>();
+                    if (config.UseSqlite)
+                    {
+                        options.UseSqlite(config.ConnectionString);
+                        return;
+                    }
+
                     options.UseSqlServer(
                         config.ConnectionString,
                         sqlOptions =>

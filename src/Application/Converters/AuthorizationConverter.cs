@@ -17,7 +17,7 @@ namespace Ixdalin.OSSSO.Application.Converters
             return doorInfos.Count;
         }
 
-        public static int GetNumberOfDoorInfo(IReadOnlyList<Authorization> authorizations)
+        public static int GetNumberOfDoorInfo(this IReadOnlyList<Authorization> authorizations)
         {
             if (authorizations == null)
                 throw new ArgumentNullException("The list of authorizations must not be null.");

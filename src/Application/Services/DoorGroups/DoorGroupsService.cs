@@ -166,7 +166,7 @@ namespace Ixdalin.OSSSO.Application.Services.DoorGroups
 
             if (site is null)
             {
-                throw new EntityAlreadyExistsException($"There is no site with siteId {mbDoorGroup.SiteId}");
+                throw new EntityNotFoundException($"There is no site with siteId {mbDoorGroup.SiteId}");
             }
 
             return site;

@@ -141,9 +141,7 @@ namespace Ixdalin.OSSSO.Application.Services.Doors
 
             if (site is null)
             {
-                // A missing site raises EntityAlreadyExistsException, not EntityNotFoundException,
-                // so callers that catch by type see it as a conflict.
-                throw new EntityAlreadyExistsException($"There is no site with siteId {siteId}");
+                throw new EntityNotFoundException($"There is no site with siteId {siteId}");
             }
 
             return site;

@@ -1,0 +1,7 @@
+namespace Ixdalin.OSSSO.OSDPForOSS.Enumerations
+{
+    public enum CardType
+    {
+        Mifare = 1,
+    }
+}

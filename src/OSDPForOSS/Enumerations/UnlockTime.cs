@@ -1,0 +1,8 @@
+namespace Ixdalin.OSSSO.OSDPForOSS.Enumerations
+{
+    public enum UnlockTime
+    {
+        Standard = 0,
+        Extended = 1,
+    }
+}
