@@ -4,11 +4,14 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 using Ixdalin.MessageBroker.Contracts.Facts.Versions;
-using Ixdalin.MessageBroker.Contracts.Payloads;
+using OssSoCard = Ixdalin.MessageBroker.Contracts.Payloads.OssSoCard;
+using OssSoCardState = Ixdalin.MessageBroker.Contracts.Payloads.OssSoCardState;
 using Ixdalin.MessageBroker.Contracts.RequestResponse;
+using Ixdalin.OSSSO.Domain.AggregatesModel;
 using Ixdalin.OSSSO.Infrastructure;
 using Ixdalin.Peers;
 using MassTransit;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Xunit;
@@ -88,6 +91,16 @@ namespace Ixdalin.OSSSO.Tests
             return (null, error.Message);
         }
 
+        public static async Task WaitUntilAsync(Func<bool> condition)
+        {
+            for (var i = 0; i < 150 && !condition(); i++)
+            {
+                await Task.Delay(100);
+            }
+
+            Assert.True(condition());
+        }
+
         /// <summary>
         /// Runs an action on the service's database in a scope of its own.
         /// </summary>
@@ -95,6 +108,23 @@ namespace Ixdalin.OSSSO.Tests
         {
             using var scope = Services.CreateScope();
             await action(scope.ServiceProvider.GetRequiredService<OssSoContext>());
+        }
+
+        /// <summary>
+        /// Puts a door into the database directly, past the licence check of the door requests.
+        /// </summary>
+        public async Task<Guid> AddDoorAsync(int siteId, ushort doorId)
+        {
+            var id = Guid.Empty;
+            await WithDatabaseAsync(async db =>
+            {
+                var site = await db.Sites.SingleAsync(s => s.OssSoId == siteId);
+                var door = Door.Create(site, doorId, $"Door {doorId}", null, TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(15), Array.Empty<DoorGroup>());
+                db.Doors.Add(door);
+                await db.SaveChangesAsync();
+                id = door.Id;
+            });
+            return id;
         }
 
         public async Task DisposeAsync()
