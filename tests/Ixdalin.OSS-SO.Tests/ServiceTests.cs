@@ -31,7 +31,8 @@ namespace Ixdalin.OSSSO.Tests
 
             var fact = Assert.Single(_service.VersionFacts);
             Assert.Equal("AccessManagementSystemOssSo", fact.Id);
-            Assert.Equal("4.0.71.0", fact.Version);
+            Assert.Equal("4.0.71.52331", fact.Version);
+            Assert.Equal("4.0.71+6bcc1e8442", fact.ProductVersion);
         }
     }
 }
