@@ -63,7 +63,7 @@ namespace Ixdalin.OSSSO.Consumers
             // A credential holder id takes priority over the object id. The lookup then yields
             // zero or one item, and a holder that is not found gives an empty list, never null, so
             // the mapper and the response constructor still receive a collection.
-            if (message.CredentialHolderId != null)
+            if (!string.IsNullOrEmpty(message.CredentialHolderId))
             {
                 CredentialHolderAuthorization dataItem = await _credentialHolderAuthorizationService.FindAsync(message.CredentialHolderId, context.CancellationToken);
                 falls = new List<CredentialHolderAuthorization>();

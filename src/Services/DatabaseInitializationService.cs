@@ -27,6 +27,7 @@ namespace Ixdalin.OSSSO.Services
         private readonly DatabaseSeeder _databaseSeeder;
         private readonly ILogger<DatabaseInitializationService> _logger;
         private readonly AsyncRetryPolicy _retryPolicy;
+        private bool _isSeedingRequired;
 
         /// <summary>
         /// Create a new instance of the <see cref="DatabaseInitializationService"/>.
@@ -81,8 +82,10 @@ namespace Ixdalin.OSSSO.Services
             {
                 var migrationsToApply = (await _dbContext.Database.GetPendingMigrationsAsync(cancellationToken)).ToArray();
 
-                // Check if the first pending migration is the "initial" one means that it must be seeded
-                isSeedingRequired = migrationsToApply.Length != 0 && migrationsToApply[0].EndsWith("_Initial");
+                // Check if the first pending migration is the "initial" one means that it must be seeded;
+                // a retry after it was applied still seeds
+                _isSeedingRequired |= migrationsToApply.Length != 0 && migrationsToApply[0].EndsWith("_Initial");
+                isSeedingRequired = _isSeedingRequired;
 
                 // Must run after the pending migrations are read, since afterwards none are
                 // pending.

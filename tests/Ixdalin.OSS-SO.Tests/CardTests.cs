@@ -14,9 +14,11 @@ using Ixdalin.MessageBroker.Contracts.RequestResponse.OssSo.Updaters;
 using Ixdalin.OSSSO.Application.Converters;
 using Ixdalin.OSSSO.Domain.AggregatesModel;
 using Ixdalin.OSSSO.Domain.Services.Cards;
+using Ixdalin.OSSSO.Infrastructure;
 using Ixdalin.OSSSO.OSDPForOSS.Entities;
 using Ixdalin.OSSSO.OSDPForOSS.Infrastructure;
 using Ixdalin.Peers;
+using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Xunit;
 using Payloads = Ixdalin.MessageBroker.Contracts.Payloads;
@@ -76,7 +78,7 @@ namespace Ixdalin.OSSSO.Tests
             var (sites, _) = await _service.RequestAsync<ISitesRequest, ISitesResponse>(new { Id = (Guid?)null });
             var site = sites.Sites.Single(s => s.SiteId == 1);
             site.CardTechnologyType = Payloads.CardTechnologyType.Mifare;
-            site.DataFileSize = 288;
+            site.DataFileSize = 64;
             site.ApplicationId = "F51230";
             site.Key = "00112233445566778899AABBCCDDEEFF";
             await _service.RequestAsync<IUpdateSiteRequest, ISiteModifiedResponse>(new { Site = site });
@@ -101,6 +103,7 @@ namespace Ixdalin.OSSSO.Tests
 
             var card = device.WrittenCards.Single();
             Assert.Equal(1, card.SiteId);
+            Assert.Equal(64, card.Data.Length);
             Assert.Equal(new[] { 701, 702 }, card.Doors.Select(d => (int)d.DoorOrGroupId).OrderBy(x => x));
             Assert.InRange(card.Validity, DateTime.UtcNow.AddHours(9.9), DateTime.UtcNow.AddHours(10));
             Assert.Equal(new byte[] { 0x04, 0xA1, 0xB2, 0xC3, 0xD4, 0xE5, 0xF6 }, card.Info.Skip(1).Take(card.Info[0]));
@@ -116,6 +119,18 @@ namespace Ixdalin.OSSSO.Tests
         {
             await using var scope = _service.Services.GetAutofacRoot().BeginLifetimeScope();
             Assert.Null(await scope.Resolve<ICardEvaluationService>().GetCardSpecificationAsync(codeData));
+        }
+
+        [Fact]
+        public async Task CardEvaluationWritesNothingWithoutASite()
+        {
+            await using var connection = new SqliteConnection("Data Source=:memory:");
+            await connection.OpenAsync();
+            var emptyDatabase = new DbContextOptionsBuilder<OssSoContext>().UseSqlite(connection).Options;
+            await using var scope = _service.Services.GetAutofacRoot().BeginLifetimeScope(builder => builder.RegisterInstance(emptyDatabase));
+            await scope.Resolve<OssSoContext>().Database.EnsureCreatedAsync();
+
+            Assert.Null(await scope.Resolve<ICardEvaluationService>().GetCardSpecificationAsync(ServiceFixture.HolderCard));
         }
 
         [Fact]

@@ -37,6 +37,10 @@ namespace Ixdalin.OSSSO.Tests
         {
             var (added, _) = await _service.RequestAsync<IAddSiteRequest, ISiteModifiedResponse>(new { Site = NewSite(20) });
             Assert.NotEqual(Guid.Empty, added.Site.Id);
+            var again = NewSite(20);
+            again.Id = added.Site.Id;
+            var (_, duplicate) = await _service.RequestAsync<IAddSiteRequest, ISiteModifiedResponse>(new { Site = again });
+            Assert.Equal(1002, duplicate.ErrorCode);
 
             var (all, _) = await _service.RequestAsync<ISitesRequest, ISitesResponse>(new { Id = (Guid?)null });
             Assert.Contains(all.Sites, s => s.SiteId == 1);

@@ -65,7 +65,7 @@ namespace Ixdalin.OSSSO.Application.Converters
                 NumberOfOssBytes = (short)lockSite.CardTechnologyDetails.DataFileSize,
                 OssInfo = cardData.GetAdjustedInfoFileData(),
                 OssData =
-                    cardData.GetAdjustedDataFileData(288)
+                    cardData.GetAdjustedDataFileData(lockSite.CardTechnologyDetails.DataFileSize)
             };
             return ossCardSpecification;
         }

@@ -44,14 +44,14 @@ namespace Ixdalin.OSSSO.Application.Services.Sites
                 throw new ArgumentNullException(nameof(siteToAdd));
             }
             
-            // Check general domain constraints
-            
-            await CheckGeneralDomainConstraintsAsync(siteToAdd, cancellationToken);
-            
             // Set to new entity to avoid ID update from service
             
             siteToAdd.NewSite();
 
+            // Check general domain constraints
+            
+            await CheckGeneralDomainConstraintsAsync(siteToAdd, cancellationToken);
+            
             // Add entity
             
             var createdSite = _repository.Add(siteToAdd);
@@ -108,7 +108,7 @@ namespace Ixdalin.OSSSO.Application.Services.Sites
         }
 
         /// <summary>
-        /// The first site returned counts as the default; First() throws when no site exists.
+        /// The first site returned counts as the default; null when no site exists.
         /// </summary>
         public async Task<Site> GetDefaultSiteAsync(CancellationToken cancellationToken)
         {
@@ -116,7 +116,7 @@ namespace Ixdalin.OSSSO.Application.Services.Sites
             
             // Site is added when it is not already existing
 
-            return sites.First();
+            return sites.FirstOrDefault();
         }
 
         private async Task CheckGeneralDomainConstraintsAsync(Site siteToCheck, CancellationToken cancellationToken)

@@ -57,12 +57,16 @@ namespace Ixdalin.OSSSO.Application.Services.UpdaterConnections
             
             _logger.LogDebug("Loading default site for the card technology details...");
             
-            // Throws when no site exists, because GetDefaultSiteAsync uses First().
+            // Null when no site exists; the connection then fails to start in the background.
             var defaultSite = await _sitesService.GetDefaultSiteAsync(CancellationToken.None);
             
             // Create new connection
 
             var connection = _connectionFactory.Create(ipEndPoint, updater.IsInitialized, updater.SecureChannelKey);
+            
+            // The connection is registered before it starts, so a duplicate id throws before
+            // anything runs, and it can be removed or updated while it is still connecting.
+            _connectionRepository.Add(updater.Id, connection);
             
             // Start connection
             
@@ -83,10 +87,6 @@ namespace Ixdalin.OSSSO.Application.Services.UpdaterConnections
                     _logger.LogError(e, "Error while connecting to updater.");
                 }
             });
-            
-            // The connection is registered at once, so it can be removed or updated while it is
-            // still connecting.
-            _connectionRepository.Add(updater.Id, connection);
         }
 
         public void RemoveUpdater(Updater updater)
