@@ -52,7 +52,7 @@ namespace Ixdalin.OSSSO.Consumers
                 Description = "Provides services related to OSS-SO for Access Management System.",
                 IsApi = false,
                 Version = version,
-                ProductVersion = (fileVersionInfo as FileVersionInfo).ProductVersion
+                ProductVersion = fileVersionInfo.ProductVersion
             };
         }
 

@@ -39,7 +39,7 @@ namespace Ixdalin.OSSSO.Application.Converters
             var dataFile = new MifareDataFile
             {
                 Validity = DateTime.Now.Add(validity),
-                SiteId = (int)lockSite.OssSoId,
+                SiteId = lockSite.OssSoId,
                 DayTimeSchedules = timeSchedules,
                 DoorInfos = doorInfos,
             };

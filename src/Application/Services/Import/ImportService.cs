@@ -152,7 +152,7 @@ namespace Ixdalin.OSSSO.Application.Services.Import
 
             // Doors are matched by door id within the site, so the same door id under another site
             // is a different door.
-            var doorToCreateOrUpdate = await _doorRepository.GetByDoorIdAsync(doorId, (int)site.OssSoId, cancellationToken);
+            var doorToCreateOrUpdate = await _doorRepository.GetByDoorIdAsync(doorId, site.OssSoId, cancellationToken);
 
             if (doorToCreateOrUpdate == null)
             {
@@ -199,7 +199,7 @@ namespace Ixdalin.OSSSO.Application.Services.Import
             {
                 // Ids arrive distinct, so the dictionary Add below cannot hit a duplicate key.
                 var doorGroup = await _doorGroupRepository
-                    .GetByDoorGroupIdAsync(doorGroupId, (int)site.OssSoId, cancellationToken);
+                    .GetByDoorGroupIdAsync(doorGroupId, site.OssSoId, cancellationToken);
 
                 if (doorGroup == null)
                 {

@@ -124,7 +124,7 @@ namespace Ixdalin.OSSSO.Application.Services.Sites
             // Since OSS-SO ID is combination of "residence" and "system number" it is important to ensure this number is always unique
             // If ID is already existing for another site (based on update) or if a site is to be created
 
-            var existingSiteById = await _repository.GetBySiteIdAsync((int)siteToCheck.OssSoId, cancellationToken);
+            var existingSiteById = await _repository.GetBySiteIdAsync(siteToCheck.OssSoId, cancellationToken);
             
             // The same id on the same site is allowed, so saving a site without changing its id
             // passes this check.

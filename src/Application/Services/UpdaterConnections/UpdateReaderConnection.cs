@@ -79,8 +79,8 @@ namespace Ixdalin.OSSSO.Application.Services.UpdaterConnections
         {
             _logger.LogInformation("Dispose reader {EndPoint}", EndPoint);
             // Async disposal is started but not awaited, so Dispose returns before the reader has
-            // shut down; this cast throws if the reader does not implement IAsyncDisposable.
-            _ = ((IAsyncDisposable)_osdpReader).DisposeAsync();
+            // shut down.
+            _ = _osdpReader.DisposeAsync();
         }
     }
 }
