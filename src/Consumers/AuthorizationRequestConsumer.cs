@@ -47,9 +47,9 @@ namespace Ixdalin.OSSSO.Consumers
 
             // Not wrapped in a DomainException handler, so a domain error here propagates to the
             // bus instead of becoming an ErrorResponse.
-            var authorizaton = await _authorizationsService.QueryAsync(request.Id, context.CancellationToken);
+            var authorizations = await _authorizationsService.QueryAsync(request.Id, context.CancellationToken);
             // Mapped to a sequence because the query may return several authorizations for one id.
-            var authorizationMessage = _mapper.Map<IEnumerable<OssSoAuthorization>>(authorizaton);
+            var authorizationMessage = _mapper.Map<IEnumerable<OssSoAuthorization>>(authorizations);
             var authorizationResponse = new AuthorizationsResponse(authorizationMessage);
             await context.RespondAsync(authorizationResponse);
         }

@@ -59,22 +59,22 @@ namespace Ixdalin.OSSSO.Consumers
             }
 
             // get credential holder authorizations from the service
-            List<CredentialHolderAuthorization> falls;
+            List<CredentialHolderAuthorization> credentialHolderAuthorizationList;
             // A credential holder id takes priority over the object id. The lookup then yields
             // zero or one item, and a holder that is not found gives an empty list, never null, so
             // the mapper and the response constructor still receive a collection.
             if (!string.IsNullOrEmpty(message.CredentialHolderId))
             {
                 CredentialHolderAuthorization dataItem = await _credentialHolderAuthorizationService.FindAsync(message.CredentialHolderId, context.CancellationToken);
-                falls = new List<CredentialHolderAuthorization>();
+                credentialHolderAuthorizationList = new List<CredentialHolderAuthorization>();
                 if (dataItem != null)
-                    falls.Add(dataItem);
+                    credentialHolderAuthorizationList.Add(dataItem);
             }
             else
-                falls = await _credentialHolderAuthorizationService.QueryAsync(message.Id, context.CancellationToken);
+                credentialHolderAuthorizationList = await _credentialHolderAuthorizationService.QueryAsync(message.Id, context.CancellationToken);
 
             // transform response to contracts
-            IEnumerable<Ixdalin.MessageBroker.Contracts.Payloads.CredentialHolderAuthorization> credentialHolderAuthorizations = _mapper.Map<IEnumerable<Ixdalin.MessageBroker.Contracts.Payloads.CredentialHolderAuthorization>>(falls);
+            IEnumerable<Ixdalin.MessageBroker.Contracts.Payloads.CredentialHolderAuthorization> credentialHolderAuthorizations = _mapper.Map<IEnumerable<Ixdalin.MessageBroker.Contracts.Payloads.CredentialHolderAuthorization>>(credentialHolderAuthorizationList);
 
             // get the authorization infos
             List<Ixdalin.MessageBroker.Contracts.Payloads.AuthorizationInfo> authorizationInfos = await GetAuthorizationInfos();

@@ -110,7 +110,7 @@ namespace Ixdalin.OSSSO.Application.Converters
                 .ToList();
         }
 
-        private static DoorInfo CreateDoorInfo(List<Schedule> allSchedules, ushort osoId, bool isDoorGroup, bool toggle,
+        private static DoorInfo CreateDoorInfo(List<Schedule> allSchedules, ushort ossSoId, bool isDoorGroup, bool toggle,
             bool extendedTime, Schedule schedule)
         {
             // Index 0 means no schedule; matched schedules get their position in the list plus
@@ -119,7 +119,7 @@ namespace Ixdalin.OSSSO.Application.Converters
 
             return new DoorInfo
             {
-                DoorOrGroupId = osoId,
+                DoorOrGroupId = ossSoId,
                 IsDoorGroup = isDoorGroup,
                 ToggleDoor = toggle,
                 UnlockTime = extendedTime ? UnlockTime.Extended : UnlockTime.Standard,

@@ -112,7 +112,7 @@ namespace Ixdalin.OSSSO.Application.Services.Authorizations
             // different group schedules make four and fail.
             var scheduleIdsDoor = authorization.Doors.Select(x => x.ScheduleId);
             var scheduleIdsDoorGroup = authorization.DoorGroups.Select(x => x.ScheduleId);
-                        var schedules = scheduleIdsDoor.Concat(scheduleIdsDoorGroup).Where(x => x != null).Select(x => x.Value).Distinct();
+            var schedules = scheduleIdsDoor.Concat(scheduleIdsDoorGroup).Where(x => x != null).Select(x => x.Value).Distinct();
             var numberOfSchedules = schedules.Count();
             if (numberOfSchedules > maxNumberOfSchedules)
             {

@@ -118,7 +118,7 @@ namespace Ixdalin.OSSSO.Application.Services.DoorGroups
             var domainDoors = (await _doorRepository.QueryAsync(mbDoorGroup.DoorIds, cancellationToken).ConfigureAwait(false)).ToList();
             // Every requested id missing from the query result is reported, all in one message. A
             // duplicate id in DoorIds is listed twice when missing.
-            var nonExistingDoorIds = mbDoorGroup.DoorIds.Where(doorGuid => !domainDoors.Exists(doorGroup => doorGroup.Id == doorGuid)).ToList();
+            var nonExistingDoorIds = mbDoorGroup.DoorIds.Where(doorGuid => !domainDoors.Exists(door => door.Id == doorGuid)).ToList();
 
             if (nonExistingDoorIds.Any())
             {
